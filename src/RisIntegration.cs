@@ -4,6 +4,7 @@ using System.Xml;
 using Velneto.RISr2.Interface.Common;
 using Velneto.RISr2.Lib;
 using Velneto.RISr2.Lib.LogWriter;
+using LogWriter = Velneto.RISr2.Lib.LogWriter;
 using RisExternalCommunication;
 using CentralManagement.Client;
 using CentralManagement.Common.Enums;
