@@ -149,7 +149,7 @@ namespace RisIntegration
 							risLogger.Error($"RisPacsIntegration failed to Authenticate (to get token): ErrorCode: {loginStatus.ErrorCode}, ErrorDescription: {loginStatus.ErrorDescription}");
 						}
 						await RegisterForCM(UserID, CMURL);
-					});
+					}).ContinueWith(t => LogWriter.LogManager.GetCachedLogger(CMLoggers.CommonErrorHandling.DisplayName()).Info("Ris Pacs integration RegisterForCM failed: " + t.Exception.GetBaseException()), TaskContinuationOptions.OnlyOnFaulted);
 				}
 				else
                 {
