@@ -134,15 +134,15 @@ namespace RisIntegration
                 LogWriter.LogManager.Debug("RisPacsIntegration", "comm_OnMessage: " + msg);
                 if (msg.MethodName == "RegisterForCM")               
 				{
-					string UserID = (string)((object[])msg.MethodArgs)[0];
-					string CMURL = (string)((object[])msg.MethodArgs)[1];
-					string AuthServerURL = (string)((object[])msg.MethodArgs)[2];
+					string UserID = (string)msg.MethodArgs[0];
+					string CMURL = (string)msg.MethodArgs[1];
+					string AuthServerURL = (string)msg.MethodArgs[2];
 
 					AuthServerProxy.Instance.Configure(AuthServerURL);
 					string wsUserID = "R2Config"; //for CM
 					Task.Run(async () =>
 					{
-						LoginStatus loginStatus = await AuthServerProxy.Instance.doLogin(wsUserID, Velneto.RISr2.Lib.util.PasswordGenerator.GeneratePassword(wsUserID, wsUserID.ToLower()), null);
+						LoginStatus loginStatus = await AuthServerProxy.Instance.doLogin(wsUserID, PasswordGenerator.GeneratePassword(wsUserID, wsUserID.ToLower()), null);
 						if (!loginStatus.LoginSuccessful)
 						{
 							var risLogger = LogManager.GetCachedLogger("Authentication");
