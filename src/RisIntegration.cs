@@ -78,7 +78,7 @@ namespace RisIntegration
 					baseAddress = new Uri(string.Format("http://localhost:{0}", this.httpPort));
 					binding = new WSDualHttpBinding();
 
-					((WSDualHttpBinding)binding).MaxReceivedMessageSize = 2147483647;
+					((WSDualHttpBinding)binding).MaxReceivedMessageSize = int.MaxValue;
 					((WSDualHttpBinding)binding).ReaderQuotas.MaxArrayLength = int.MaxValue;
 					((WSDualHttpBinding)binding).ReaderQuotas.MaxBytesPerRead = int.MaxValue;
 					((WSDualHttpBinding)binding).ReaderQuotas.MaxDepth = 64;
@@ -93,7 +93,7 @@ namespace RisIntegration
 					binding = new NetNamedPipeBinding();
 
 					((NetNamedPipeBinding)binding).MaxBufferSize = int.MaxValue;
-					((NetNamedPipeBinding)binding).MaxReceivedMessageSize = 2147483647;
+					((NetNamedPipeBinding)binding).MaxReceivedMessageSize = int.MaxValue;
 					((NetNamedPipeBinding)binding).ReaderQuotas.MaxArrayLength = int.MaxValue;
 					((NetNamedPipeBinding)binding).ReaderQuotas.MaxBytesPerRead = int.MaxValue;
 					((NetNamedPipeBinding)binding).ReaderQuotas.MaxDepth = 64;
